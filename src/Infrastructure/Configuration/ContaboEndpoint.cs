@@ -1,3 +1,5 @@
+using Hostpanel.Sdk.Plugins.Provisioning;
+
 namespace Renrelia.Hostpanel.Plugins.Contabo.Infrastructure.Configuration;
 
 using System;
@@ -7,7 +9,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
-using Hostpanel.Sdk.Plugins.Provisioning;
 
 /// <summary>
 /// Holds the four sign-in credentials and builds API addresses and the password-grant token form
