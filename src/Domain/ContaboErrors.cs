@@ -44,7 +44,7 @@ public static class ContaboErrors
     {
         ContaboFailure.AccessDenied => PanelRefusalReason.UnreachablePanel,
         ContaboFailure.PaymentRequired => PanelRefusalReason.PaymentRequired,
-        ContaboFailure.Rejected => PanelRefusalReason.PaymentRequired,
+        ContaboFailure.Rejected => PanelRefusalReason.ProviderRefused,
         _ => throw new ContaboApiException(
             ContaboApiFailureKind.Unexpected,
             "the platform answered that a resource is missing where it was just read"),
