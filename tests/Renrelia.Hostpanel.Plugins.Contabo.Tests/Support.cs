@@ -120,7 +120,7 @@ internal class ForwardingApi(IContaboApi inner) : IContaboApi
 
     public Task<ContaboResult<IReadOnlyList<ContaboDataCenter>>> ListDataCentersAsync(CancellationToken ct) => inner.ListDataCentersAsync(ct);
 
-    public Task<ContaboResult<IReadOnlyList<ContaboId>>> FindSecretsAsync(string name, CancellationToken ct) => inner.FindSecretsAsync(name, ct);
+    public virtual Task<ContaboResult<IReadOnlyList<ContaboId>>> FindSecretsAsync(string name, CancellationToken ct) => inner.FindSecretsAsync(name, ct);
 
     public Task<ContaboResult<ContaboId>> CreateSecretAsync(string name, ContaboSecretKind kind, string value, CancellationToken ct) => inner.CreateSecretAsync(name, kind, value, ct);
 
