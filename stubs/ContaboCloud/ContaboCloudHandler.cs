@@ -145,9 +145,7 @@ public sealed class ContaboCloudHandler : HttpMessageHandler
 
     private HttpResponseMessage Token(string text)
     {
-        var form = text.Split('&', StringSplitOptions.RemoveEmptyEntries)
-            .Select(pair => pair.Split('=', 2))
-            .ToDictionary(pair => Unescape(pair[0]), pair => pair.Length > 1 ? Unescape(pair[1]) : "", StringComparer.Ordinal);
+        var form = Pairs(text);
         string[] given =
         [
             form.GetValueOrDefault("client_id", ""), form.GetValueOrDefault("client_secret", ""),
@@ -207,16 +205,14 @@ public sealed class ContaboCloudHandler : HttpMessageHandler
             return "unknown imageId";
         }
 
-        if (body?["rootPassword"]?.GetValue<long>() is not { } password
-            || !_secrets.TryGetValue(password, out var secret) || secret.Type != "password")
+        if (!IsSecret(body?["rootPassword"], "password"))
         {
             return "rootPassword must name a password secret";
         }
 
-        return body["sshKeys"] is JsonArray keys
-            && keys.Any(key => !_secrets.TryGetValue(key!.GetValue<long>(), out var stored) || stored.Type != "ssh")
-                ? "sshKeys must name ssh secrets"
-                : null;
+        return body!["sshKeys"] is JsonArray keys && !keys.All(key => IsSecret(key, "ssh"))
+            ? "sshKeys must name ssh secrets"
+            : null;
     }
 
     private HttpResponseMessage Act(Instance instance, string action, JsonObject? body)
@@ -230,8 +226,7 @@ public sealed class ContaboCloudHandler : HttpMessageHandler
                 instance.Status = "stopped";
                 break;
             case "resetPassword":
-                if (body?["rootPassword"]?.GetValue<long>() is not { } password
-                    || !_secrets.TryGetValue(password, out var secret) || secret.Type != "password")
+                if (!IsSecret(body?["rootPassword"], "password"))
                 {
                     return Error(HttpStatusCode.BadRequest, "rootPassword must name a password secret");
                 }
@@ -289,6 +284,9 @@ public sealed class ContaboCloudHandler : HttpMessageHandler
         secret.Value = Text(body, "value")!;
         return Data(HttpStatusCode.OK, SecretJson(secret));
     }
+
+    private bool IsSecret(JsonNode? id, string type) =>
+        id?.GetValue<long>() is { } key && _secrets.TryGetValue(key, out var secret) && secret.Type == type;
 
     private static string? ValueProblem(string type, string? value) =>
         string.IsNullOrEmpty(value) ? "value is required"
@@ -366,8 +364,10 @@ public sealed class ContaboCloudHandler : HttpMessageHandler
     private static HttpResponseMessage Json(HttpStatusCode status, JsonNode body) =>
         new(status) { Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json") };
 
-    private static Dictionary<string, string> Query(Uri uri) =>
-        uri.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries)
+    private static Dictionary<string, string> Query(Uri uri) => Pairs(uri.Query.TrimStart('?'));
+
+    private static Dictionary<string, string> Pairs(string text) =>
+        text.Split('&', StringSplitOptions.RemoveEmptyEntries)
             .Select(pair => pair.Split('=', 2))
             .ToDictionary(pair => Unescape(pair[0]), pair => pair.Length > 1 ? Unescape(pair[1]) : "", StringComparer.Ordinal);
 
