@@ -50,11 +50,11 @@ while (Console.ReadLine() is { } line)
     Console.WriteLine(words switch
     {
         ["test"] => (await provider.TestServerConnectionAsync(new PanelTestConnectionContext(server), ct)).Outcome.ToString(),
-        ["plans"] => Show(await provider.ListPlansAsync(catalog, ct)),
-        ["locations"] => Show(await provider.ListLocationsAsync(catalog, ct)),
-        ["images"] => Show(await provider.ListImagesAsync(catalog, ct)),
+        ["plans"] => Answer(await provider.ListPlansAsync(catalog, ct)),
+        ["locations"] => Answer(await provider.ListLocationsAsync(catalog, ct)),
+        ["images"] => Answer(await provider.ListImagesAsync(catalog, ct)),
         ["list", ..] => Show(await provider.ListServersAsync(new PanelListAccountsContext(server, words.ElementAtOrDefault(1)), ct)),
-        ["create", _, var name, var plan, var image, var password, ..] => Show(Keep(int.Parse(words[1]), await provider.CreateServerAsync(
+        ["create", _, var name, var plan, var image, var password, ..] => Answer(Keep(int.Parse(words[1]), await provider.CreateServerAsync(
             new VirtualServerCreateContext(server, Service(), name, new VirtualServerPlan(plan, null, null, null), image,
                 words.ElementAtOrDefault(6), password, key), ct))),
         ["start", _] => Show(await provider.StartServerAsync(Account(), ct)),
@@ -63,14 +63,14 @@ while (Console.ReadLine() is { } line)
         ["suspend", _] => Show(await provider.SuspendServerAsync(new PanelSuspendContext(server, Service()), ct)),
         ["unsuspend", _] => Show(await provider.UnsuspendServerAsync(Account(), ct)),
         ["terminate", _] => Show(await provider.TerminateServerAsync(new PanelTerminateContext(server, Service()), ct)),
-        ["schedule-terminate", _] => Show(await provider.TerminateOrScheduleServerAsync(new PanelTerminateContext(server, Service()), ct)),
-        ["usage", _] => Show(await provider.GetServerUsageAsync(Account(), ct)),
-        ["console", _] => Show(await provider.CreateConsoleSessionAsync(Account(), ct)),
-        ["rebuild", _, var image, var password] => Show(await provider.RebuildServerAsync(
+        ["schedule-terminate", _] => Answer(await provider.TerminateOrScheduleServerAsync(new PanelTerminateContext(server, Service()), ct)),
+        ["usage", _] => Answer(await provider.GetServerUsageAsync(Account(), ct)),
+        ["console", _] => Answer(await provider.CreateConsoleSessionAsync(Account(), ct)),
+        ["rebuild", _, var image, var password] => Answer(await provider.RebuildServerAsync(
             new VirtualServerRebuildContext(server, Service(), image, password, key), ct)),
         ["change-plan", _, var plan] => Show(await provider.ChangePlanAsync(
             new PanelChangePackageContext(server, Service(), new PanelPackage(plan)), ct)),
-        ["reset-password", _, var password] => Show(await provider.ResetRootPasswordAsync(
+        ["reset-password", _, var password] => Answer(await provider.ResetRootPasswordAsync(
             new PanelChangePasswordContext(server, Service(), password), ct)),
         _ => "unknown job: " + line,
     });
@@ -87,15 +87,14 @@ ValueResult<VirtualServerInstance, PanelRefusalReason> Keep(int service, ValueRe
     return created;
 }
 
+static string Answer<T>(ValueResult<T, PanelRefusalReason> result) where T : class =>
+    $"{result.Outcome} {result.Reason} {Show(result.Value)}";
+
 static string Show(object? answer) => answer switch
 {
     null => "-",
     PanelActionResult result => $"{result.Outcome} {result.Reason}",
     PanelAccountListResult result => $"{result.Outcome} {result.Reason} {Show(result.Accounts)} next={result.NextCursor}",
     IEnumerable items and not string => "[" + string.Join(", ", items.Cast<object>().Select(Show)) + "]",
-    _ when answer.GetType().IsGenericType && answer.GetType().GetGenericTypeDefinition() == typeof(ValueResult<,>) =>
-        $"{Get(answer, "Outcome")} {Get(answer, "Reason")} {Show(Get(answer, "Value"))}",
     _ => answer.ToString() ?? "-",
 };
-
-static object? Get(object answer, string name) => answer.GetType().GetProperty(name)!.GetValue(answer);

@@ -26,11 +26,10 @@ internal sealed class Panel
 
     private readonly Dictionary<int, string> _references = [];
 
-    public Panel(string? region = null, string? period = null, Relay? relay = null)
+    public Panel(string? region = null, string? period = null)
     {
         var settings = new Dictionary<string, string?> { ["region"] = region, ["period"] = period };
-        Relay = relay ?? new Relay();
-        Relay.InnerHandler = Cloud;
+        Relay = new Relay { InnerHandler = Cloud };
         Provider = new ContaboProvisioningProvider(
             new ConfigurationBuilder().AddInMemoryCollection(settings).Build(),
             NullLogger<ContaboProvisioningProvider>.Instance,
