@@ -34,25 +34,25 @@ internal sealed class ContaboApiClient : IContaboApi
         // A single instance comes back in the same list envelope as listings, and the mapper takes
         // the one instance out of it.
         ContaboResult<ContaboInstancesWire> body = await _sender
-            .SendAsync<ContaboInstancesWire>(ContaboCall.Get("get instance", ContaboPaths.Instance(id), []), ct)
+            .SendAsync<ContaboInstancesWire>(ContaboCall.Get(ContaboOperations.GetInstance, ContaboPaths.Instance(id), []), ct)
             .ConfigureAwait(false);
         // Any failure is passed on as it is, and the body is mapped only on success.
         return body.Failure is { } failure
             ? ContaboResult<ContaboInstance>.Fail(failure)
-            : ContaboResult<ContaboInstance>.Accept(ContaboWireMapper.SingleInstance("get instance", body.Value));
+            : ContaboResult<ContaboInstance>.Accept(ContaboWireMapper.SingleInstance(ContaboOperations.GetInstance, body.Value));
     }
 
     public async Task<ContaboResult<IReadOnlyList<ContaboInstance>>> FindInstancesAsync(string displayName, CancellationToken ct)
     {
         // Always asks for pages of 100, whatever size a caller of ListInstancesAsync would use.
         ContaboResult<IReadOnlyList<ContaboInstance>> all = await ReadAllAsync(
-            page => InstancesPageAsync(page, 100, displayName, ct), ct).ConfigureAwait(false);
+            page => InstancesPageAsync(page, ContaboQuery.ListingPageSize, displayName, ct), ct).ConfigureAwait(false);
         // Only exact, case-sensitive (ordinal) display name matches are kept from what the query
         // returns. No match gives an empty list, not a failure.
         return all.Failure is { } failure
             ? ContaboResult<IReadOnlyList<ContaboInstance>>.Fail(failure)
             : ContaboResult<IReadOnlyList<ContaboInstance>>.Accept(all.Value
-                .Where(instance => string.Equals(instance.DisplayName, displayName, System.StringComparison.Ordinal))
+                .Where(instance => string.Equals(instance.DisplayName, displayName, StringComparison.Ordinal))
                 .ToArray());
     }
 
@@ -70,11 +70,11 @@ internal sealed class ContaboApiClient : IContaboApi
             installation.ImageId, instance.ProductId, instance.Region,
             Keys(installation), installation.RootPasswordSecretId, instance.PeriodMonths, instance.DisplayName, installation.DefaultUser);
         ContaboResult<ContaboCreatedEnvelopeWire> created = await _sender
-            .SendAsync<ContaboCreatedEnvelopeWire>(ContaboCall.Post("create instance", "v1/compute/instances", body), ct)
+            .SendAsync<ContaboCreatedEnvelopeWire>(ContaboCall.Post(ContaboOperations.CreateInstance, ContaboPaths.Instances, body), ct)
             .ConfigureAwait(false);
         return created.Failure is { } failure
             ? ContaboResult<ContaboId>.Fail(failure)
-            : ContaboResult<ContaboId>.Accept(ContaboWireMapper.CreatedInstance("create instance", created.Value));
+            : ContaboResult<ContaboId>.Accept(ContaboWireMapper.CreatedInstance(ContaboOperations.CreateInstance, created.Value));
     }
 
     public Task<ContaboResult> ReinstallAsync(long id, ContaboInstallation installation, CancellationToken ct)
@@ -83,35 +83,35 @@ internal sealed class ContaboApiClient : IContaboApi
         // period or name.
         ContaboReinstallWire body = new(installation.ImageId, Keys(installation),
             installation.RootPasswordSecretId, installation.DefaultUser);
-        return _sender.SendAsync(ContaboCall.Put("reinstall instance", ContaboPaths.Instance(id), body), ct);
+        return _sender.SendAsync(ContaboCall.Put(ContaboOperations.Reinstall, ContaboPaths.Instance(id), body), ct);
     }
 
     public Task<ContaboResult> ResetPasswordAsync(long id, long passwordSecretId, CancellationToken ct)
         => _sender.SendAsync(
-            ContaboCall.Post("reset password", ContaboPaths.Action(id, "resetPassword"), new ContaboResetPasswordWire(passwordSecretId)), ct);
+            ContaboCall.Post(ContaboOperations.ResetPassword, ContaboPaths.Action(id, ContaboPaths.ResetPasswordAction), new ContaboResetPasswordWire(passwordSecretId)), ct);
 
     public Task<ContaboResult> PowerAsync(long id, ContaboPowerAction action, CancellationToken ct)
     {
         // An action outside the three known values throws rather than returning a failed result.
         string step = action switch
         {
-            ContaboPowerAction.Start => "start",
-            ContaboPowerAction.Stop => "stop",
-            ContaboPowerAction.Restart => "restart",
-            _ => throw new System.InvalidOperationException("The power action is a value this code does not handle."),
+            ContaboPowerAction.Start => ContaboPaths.StartAction,
+            ContaboPowerAction.Stop => ContaboPaths.StopAction,
+            ContaboPowerAction.Restart => ContaboPaths.RestartAction,
+            _ => throw new InvalidOperationException("The power action is a value this code does not handle."),
         };
-        return _sender.SendAsync(ContaboCall.Post("power action", ContaboPaths.Action(id, step)), ct);
+        return _sender.SendAsync(ContaboCall.Post(ContaboOperations.Power, ContaboPaths.Action(id, step)), ct);
     }
 
     public async Task<ContaboResult<ContaboCancellation>> CancelAsync(long id, CancellationToken ct)
     {
         ContaboResult<ContaboCancelEnvelopeWire> body = await _sender
             .SendAsync<ContaboCancelEnvelopeWire>(
-                ContaboCall.Post("cancel instance", ContaboPaths.Cancel(id), new ContaboCancelWire()), ct)
+                ContaboCall.Post(ContaboOperations.Cancel, ContaboPaths.Cancel(id), new ContaboCancelWire()), ct)
             .ConfigureAwait(false);
         return body.Failure is { } failure
             ? ContaboResult<ContaboCancellation>.Fail(failure)
-            : ContaboResult<ContaboCancellation>.Accept(ContaboWireMapper.Cancellation("cancel instance", body.Value));
+            : ContaboResult<ContaboCancellation>.Accept(ContaboWireMapper.Cancellation(ContaboOperations.Cancel, body.Value));
     }
 
     public async Task<ContaboResult<ContaboImage>> GetImageAsync(string imageId, CancellationToken ct)
@@ -121,22 +121,22 @@ internal sealed class ContaboApiClient : IContaboApi
             return ContaboResult<ContaboImage>.Fail(ContaboFailure.NotFound);
         // As with instances, one image comes back in the list envelope.
         ContaboResult<ContaboImagesWire> body = await _sender
-            .SendAsync<ContaboImagesWire>(ContaboCall.Get("get image", ContaboPaths.Image(imageId), []), ct)
+            .SendAsync<ContaboImagesWire>(ContaboCall.Get(ContaboOperations.GetImage, ContaboPaths.Image(imageId), []), ct)
             .ConfigureAwait(false);
         return body.Failure is { } failure
             ? ContaboResult<ContaboImage>.Fail(failure)
-            : ContaboResult<ContaboImage>.Accept(ContaboWireMapper.SingleImage("get image", body.Value));
+            : ContaboResult<ContaboImage>.Accept(ContaboWireMapper.SingleImage(ContaboOperations.GetImage, body.Value));
     }
 
     public Task<ContaboResult<IReadOnlyList<ContaboImage>>> ListImagesAsync(CancellationToken ct)
         => ReadAllAsync(async page =>
         {
             ContaboResult<ContaboImagesWire> body = await _sender
-                .SendAsync<ContaboImagesWire>(ContaboCall.Get("list images", "v1/compute/images", Paging(page, 100)), ct)
+                .SendAsync<ContaboImagesWire>(ContaboCall.Get(ContaboOperations.ListImages, ContaboPaths.Images, Paging(page, ContaboQuery.ListingPageSize)), ct)
                 .ConfigureAwait(false);
             return body.Failure is { } failure
                 ? ContaboResult<ContaboPage<ContaboImage>>.Fail(failure)
-                : ContaboResult<ContaboPage<ContaboImage>>.Accept(ContaboWireMapper.ImagePage("list images", body.Value));
+                : ContaboResult<ContaboPage<ContaboImage>>.Accept(ContaboWireMapper.ImagePage(ContaboOperations.ListImages, body.Value));
         }, ct);
 
     public Task<ContaboResult<IReadOnlyList<ContaboDataCenter>>> ListDataCentersAsync(CancellationToken ct)
@@ -144,24 +144,24 @@ internal sealed class ContaboApiClient : IContaboApi
         {
             ContaboResult<ContaboDataCentersWire> body = await _sender
                 .SendAsync<ContaboDataCentersWire>(
-                    ContaboCall.Get("list data centers", "v1/data-centers", Paging(page, 100)), ct)
+                    ContaboCall.Get(ContaboOperations.ListDataCenters, ContaboPaths.DataCenters, Paging(page, ContaboQuery.ListingPageSize)), ct)
                 .ConfigureAwait(false);
             return body.Failure is { } failure
                 ? ContaboResult<ContaboPage<ContaboDataCenter>>.Fail(failure)
-                : ContaboResult<ContaboPage<ContaboDataCenter>>.Accept(ContaboWireMapper.DataCenterPage("list data centers", body.Value));
+                : ContaboResult<ContaboPage<ContaboDataCenter>>.Accept(ContaboWireMapper.DataCenterPage(ContaboOperations.ListDataCenters, body.Value));
         }, ct);
 
     public Task<ContaboResult<IReadOnlyList<ContaboId>>> FindSecretsAsync(string name, CancellationToken ct)
         => ReadAllAsync(async page =>
         {
             // The name goes both into the query and to the page mapper.
-            List<KeyValuePair<string, string>> query = [.. Paging(page, 100), new("name", name)];
+            List<KeyValuePair<string, string>> query = [.. Paging(page, ContaboQuery.ListingPageSize), new(ContaboQuery.Name, name)];
             ContaboResult<ContaboSecretsWire> body = await _sender
-                .SendAsync<ContaboSecretsWire>(ContaboCall.Get("list secrets", "v1/secrets", query), ct)
+                .SendAsync<ContaboSecretsWire>(ContaboCall.Get(ContaboOperations.ListSecrets, ContaboPaths.Secrets, query), ct)
                 .ConfigureAwait(false);
             return body.Failure is { } failure
                 ? ContaboResult<ContaboPage<ContaboId>>.Fail(failure)
-                : ContaboResult<ContaboPage<ContaboId>>.Accept(ContaboWireMapper.SecretPage("list secrets", body.Value, name));
+                : ContaboResult<ContaboPage<ContaboId>>.Accept(ContaboWireMapper.SecretPage(ContaboOperations.ListSecrets, body.Value, name));
         }, ct);
 
     public async Task<ContaboResult<ContaboId>> CreateSecretAsync(string name, ContaboSecretKind kind, string value, CancellationToken ct)
@@ -169,19 +169,19 @@ internal sealed class ContaboApiClient : IContaboApi
         ContaboCreateSecretWire body = new(name, value, ContaboWireMapper.SecretType(kind));
         // The create reply is read with the same shape as a secrets listing.
         ContaboResult<ContaboSecretsWire> created = await _sender
-            .SendAsync<ContaboSecretsWire>(ContaboCall.Post("create secret", "v1/secrets", body), ct)
+            .SendAsync<ContaboSecretsWire>(ContaboCall.Post(ContaboOperations.CreateSecret, ContaboPaths.Secrets, body), ct)
             .ConfigureAwait(false);
         return created.Failure is { } failure
             ? ContaboResult<ContaboId>.Fail(failure)
-            : ContaboResult<ContaboId>.Accept(ContaboWireMapper.CreatedSecret("create secret", created.Value));
+            : ContaboResult<ContaboId>.Accept(ContaboWireMapper.CreatedSecret(ContaboOperations.CreateSecret, created.Value));
     }
 
     public Task<ContaboResult> UpdateSecretAsync(long id, string value, CancellationToken ct)
         => _sender.SendAsync(
-            ContaboCall.Patch("update secret", ContaboPaths.Secret(id), new ContaboUpdateSecretWire(value)), ct);
+            ContaboCall.Patch(ContaboOperations.UpdateSecret, ContaboPaths.Secret(id), new ContaboUpdateSecretWire(value)), ct);
 
     public Task<ContaboResult> DeleteSecretAsync(long id, CancellationToken ct)
-        => _sender.SendAsync(ContaboCall.Delete("delete secret", ContaboPaths.Secret(id)), ct);
+        => _sender.SendAsync(ContaboCall.Delete(ContaboOperations.DeleteSecret, ContaboPaths.Secret(id)), ct);
 
     /// <summary>
     /// Invariant culture keeps the numbers free of culture-specific formatting: page 2, size 100
@@ -189,8 +189,8 @@ internal sealed class ContaboApiClient : IContaboApi
     /// </summary>
     private static IReadOnlyList<KeyValuePair<string, string>> Paging(int page, int size) =>
     [
-        new("page", page.ToString(CultureInfo.InvariantCulture)),
-        new("size", size.ToString(CultureInfo.InvariantCulture)),
+        new(ContaboQuery.Page, page.ToString(CultureInfo.InvariantCulture)),
+        new(ContaboQuery.Size, size.ToString(CultureInfo.InvariantCulture)),
     ];
 
     private async Task<ContaboResult<ContaboPage<ContaboInstance>>> InstancesPageAsync(
@@ -198,13 +198,13 @@ internal sealed class ContaboApiClient : IContaboApi
     {
         List<KeyValuePair<string, string>> query = [.. Paging(page, size)];
         // A null display name leaves the filter out of the query.
-        if (displayName is not null) query.Add(new("displayName", displayName));
+        if (displayName is not null) query.Add(new(ContaboQuery.DisplayName, displayName));
         ContaboResult<ContaboInstancesWire> body = await _sender
-            .SendAsync<ContaboInstancesWire>(ContaboCall.Get("list instances", "v1/compute/instances", query), ct)
+            .SendAsync<ContaboInstancesWire>(ContaboCall.Get(ContaboOperations.ListInstances, ContaboPaths.Instances, query), ct)
             .ConfigureAwait(false);
         return body.Failure is { } failure
             ? ContaboResult<ContaboPage<ContaboInstance>>.Fail(failure)
-            : ContaboResult<ContaboPage<ContaboInstance>>.Accept(ContaboWireMapper.InstancePage("list instances", body.Value));
+            : ContaboResult<ContaboPage<ContaboInstance>>.Accept(ContaboWireMapper.InstancePage(ContaboOperations.ListInstances, body.Value));
     }
 
     /// <summary>
@@ -219,7 +219,7 @@ internal sealed class ContaboApiClient : IContaboApi
     /// limit of 5 and pages of 100, at most 500 items can come back.
     /// </summary>
     private async Task<ContaboResult<IReadOnlyList<T>>> ReadAllAsync<T>(
-        System.Func<int, Task<ContaboResult<ContaboPage<T>>>> readPage, CancellationToken ct)
+        Func<int, Task<ContaboResult<ContaboPage<T>>>> readPage, CancellationToken ct)
     {
         List<T> items = [];
         for (int page = 1; page <= _maxPages; page++)

@@ -230,7 +230,7 @@ internal sealed class ContaboSender(
         message.Content = _endpoint.TokenForm();
 
         ContaboReply reply = await ReadAsync(
-            "get access token", message, _endpoint.TokenAddress, ct);
+            ContaboOperations.Token, message, _endpoint.TokenAddress, ct);
 
         // The platform's own verdict on a wrong login is a body it marks as an
         // OAuth error, not an unexpected shape. Only a refusal that carries no such
@@ -249,12 +249,12 @@ internal sealed class ContaboSender(
 
             throw new ContaboApiException(
                 ContaboErrors.KindOf(reply.Status),
-                "get access token",
+                ContaboOperations.Token,
                 reply.Status,
                 "unexpected answer");
         }
 
-        ContaboTokenWire wire = Read<ContaboTokenWire>("get access token", reply);
+        ContaboTokenWire wire = Read<ContaboTokenWire>(ContaboOperations.Token, reply);
 
         // An empty token, or one containing whitespace or control characters, is rejected before
         // it can reach the Authorization header.
@@ -263,7 +263,7 @@ internal sealed class ContaboSender(
         {
             throw new ContaboApiException(
                 ContaboApiFailureKind.Unexpected,
-                "get access token",
+                ContaboOperations.Token,
                 reply.Status,
                 "the answer holds no usable token");
         }
@@ -300,7 +300,7 @@ internal sealed class ContaboSender(
 
         // Lets support match, on the platform's side, the very call they are
         // asked about.
-        message.Headers.Add("x-request-id", Guid.NewGuid().ToString("D"));
+        message.Headers.Add(ContaboHeaders.RequestId, Guid.NewGuid().ToString(ContaboHeaders.RequestIdFormat));
 
         string? body = call.Body;
         // Only calls with a body get content, so GET and DELETE send none.
