@@ -1,4 +1,5 @@
 using Hostpanel.Sdk.Plugins.Provisioning;
+using Renrelia.Hostpanel.Plugins.Contabo.Domain;
 
 namespace Renrelia.Hostpanel.Plugins.Contabo.Infrastructure.Configuration;
 
@@ -25,16 +26,16 @@ public sealed class ContaboEndpoint
     private readonly string _password;
     private static readonly Uri ApiAddress = new UriBuilder(
         Uri.UriSchemeHttps,
-        "api.contabo.com",
-        443
+        ContaboConnectionDefaults.ApiHost,
+        ContaboConnectionDefaults.Port
     ).Uri;
     private static readonly Uri TokenEndpoint = new UriBuilder(
         Uri.UriSchemeHttps,
-        "auth.contabo.com",
-        443
+        ContaboConnectionDefaults.AuthHost,
+        ContaboConnectionDefaults.Port
     )
     {
-        Path = "/auth/realms/contabo/protocol/openid-connect/token",
+        Path = ContaboConnectionDefaults.TokenPath,
     }.Uri;
 
     private ContaboEndpoint(string clientId, string clientSecret, string user, string password)
@@ -117,8 +118,8 @@ public sealed class ContaboEndpoint
     public override string ToString() => $"ContaboEndpoint {{ BaseAddress = {BaseAddress}, Credentials = *** }}";
 
     private static bool IsApiServer(PanelServerConnection server) =>
-        string.Equals(server.Hostname, "api.contabo.com", StringComparison.OrdinalIgnoreCase)
-        && (!server.Port.HasValue || server.Port == 443);
+        string.Equals(server.Hostname, ContaboConnectionDefaults.ApiHost, StringComparison.OrdinalIgnoreCase)
+        && (!server.Port.HasValue || server.Port == ContaboConnectionDefaults.Port);
 
     /// <summary>
     /// Rejects empty values, leading or trailing whitespace, and control characters such as the NUL
