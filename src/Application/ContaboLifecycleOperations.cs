@@ -42,9 +42,9 @@ internal sealed class ContaboLifecycleOperations
             return ValueResult<VirtualServerInstance, PanelRefusalReason>.Refused(refused.Value);
         }
 
-        // The precedence here (LocationId, then region, then "EU") must stay the same as in Check,
+        // The precedence here (LocationId, then region, then the default) must stay the same as in Check,
         // or Check would validate a different region from the one that is ordered.
-        var chosenRegion = context.LocationId ?? region ?? "EU";
+        var chosenRegion = context.LocationId ?? region ?? ContaboRegions.Default;
         // The `is not true` test refuses on false and also on null, so a data centre list that
         // cannot be read refuses the order as LocationUnavailable rather than letting it go ahead
         // unchecked.
@@ -93,7 +93,7 @@ internal sealed class ContaboLifecycleOperations
             installation.Value!,
             context.Plan.Name,
             chosenRegion,
-            ContaboPeriods.Parse(period) ?? 1,
+            ContaboPeriods.Parse(period) ?? ContaboPeriods.Default,
             context.Name);
 
         var ordered = await api.CreateInstanceAsync(order, ct).ConfigureAwait(false);
@@ -361,7 +361,7 @@ internal sealed class ContaboLifecycleOperations
         }
 
         // An unknown region and an unparsable period are both answered as LocationUnavailable.
-        return ContaboRegions.IsKnown(context.LocationId ?? region ?? "EU") && ContaboPeriods.Parse(period) is not null
+        return ContaboRegions.IsKnown(context.LocationId ?? region ?? ContaboRegions.Default) && ContaboPeriods.Parse(period) is not null
             ? null
             : PanelRefusalReason.LocationUnavailable;
     }

@@ -5,6 +5,7 @@ using Hostpanel.Sdk.Plugins.Results;
 using Hostpanel.Sdk.Plugins.Store;
 using Hostpanel.Sdk.Plugins.VirtualServers;
 using Renrelia.Hostpanel.Plugins.Contabo.Application.Interfaces;
+using Renrelia.Hostpanel.Plugins.Contabo.Domain;
 using Renrelia.Hostpanel.Plugins.Contabo.Infrastructure;
 using Renrelia.Hostpanel.Plugins.Contabo.Infrastructure.Configuration;
 using Renrelia.Hostpanel.Plugins.Contabo.Infrastructure.Storage;
@@ -94,7 +95,7 @@ public sealed class ContaboProvisioningProvider
     public Task<ValueResult<VirtualServerInstance, PanelRefusalReason>> CreateServerAsync(
         VirtualServerCreateContext context, CancellationToken ct) =>
         OnAccountAsync(context.Server, Denied<VirtualServerInstance>(),
-            api => _lifecycle.CreateAsync(api, context, Setting("region"), Setting("period"), ct));
+            api => _lifecycle.CreateAsync(api, context, Setting(ContaboConfigKeys.Region), Setting(ContaboConfigKeys.Period), ct));
 
     /// <summary>Start — Contabo's cheap boot-if-stopped idempotent start.</summary>
     public Task<PanelActionResult> StartServerAsync(PanelAccountContext context, CancellationToken ct) =>

@@ -23,8 +23,8 @@ internal sealed class ContaboMarkStore(IPluginStore store) : IContaboMarks
 
         if (present)
         {
-            // "1" only marks presence.
-            await store.SetAsync(key, "1", ct);
+            // The value only marks presence.
+            await store.SetAsync(key, ContaboMarkKeys.SetValue, ct);
             return;
         }
 
