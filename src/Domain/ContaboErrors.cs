@@ -53,10 +53,10 @@ public static class ContaboErrors
     /// <summary>
     /// What a reply of that status means on its own - used for a body too poor to say.
     /// </summary>
-    public static ContaboApiFailureKind KindOf(HttpStatusCode httpStatus) => (int)httpStatus switch
+    public static ContaboApiFailureKind KindOf(HttpStatusCode httpStatus) => httpStatus switch
     {
-        429 => ContaboApiFailureKind.RateLimited,
-        >= 500 => ContaboApiFailureKind.ServerError,
+        HttpStatusCode.TooManyRequests => ContaboApiFailureKind.RateLimited,
+        >= HttpStatusCode.InternalServerError => ContaboApiFailureKind.ServerError,
         _ => ContaboApiFailureKind.Unexpected,
     };
 }
