@@ -41,6 +41,6 @@ public sealed class ContaboResult<T>
     {
         // A refused answer keeps no value, so reading Value on it throws rather than handing back
         // null.
-        return new ContaboResult<T>(default(T), failure);
+        return new ContaboResult<T>(null, failure);
     }
 }

@@ -89,7 +89,7 @@ internal static class ContaboWireMapper
         [
             .. Data(operation, wire.Data)
                 .Where(item => !string.IsNullOrEmpty(item.RegionSlug))
-                .Select(item => (ContaboDataCenter)new(
+                .Select(item => new ContaboDataCenter(
                     item.RegionSlug ?? string.Empty,
                     item.RegionName ?? string.Empty,
                     item.Capabilities is not null
