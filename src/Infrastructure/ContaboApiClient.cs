@@ -194,7 +194,7 @@ internal sealed class ContaboApiClient : IContaboApi
     ];
 
     private async Task<ContaboResult<ContaboPage<ContaboInstance>>> InstancesPageAsync(
-        int page, int size, string displayName, CancellationToken ct)
+        int page, int size, string? displayName, CancellationToken ct)
     {
         List<KeyValuePair<string, string>> query = [.. Paging(page, size)];
         // A null display name leaves the filter out of the query.
@@ -210,7 +210,7 @@ internal sealed class ContaboApiClient : IContaboApi
     /// <summary>
     /// Gives null, not an empty list, when the installation has no SSH key secret.
     /// </summary>
-    private static IReadOnlyList<long> Keys(ContaboInstallation installation) =>
+    private static IReadOnlyList<long>? Keys(ContaboInstallation installation) =>
         installation.SshKeySecretId is { } key ? [key] : null;
 
     /// <summary>

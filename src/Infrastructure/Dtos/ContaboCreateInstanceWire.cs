@@ -14,4 +14,4 @@ internal sealed record ContaboCreateInstanceWire(
     [property: JsonPropertyName("rootPassword")] long RootPassword,
     [property: JsonPropertyName("period")] int Period,
     [property: JsonPropertyName("displayName")] string DisplayName,
-    [property: JsonPropertyName("defaultUser")] string DefaultUser);
+    [property: JsonPropertyName("defaultUser")] string? DefaultUser);
