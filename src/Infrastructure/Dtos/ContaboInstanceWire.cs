@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using System.Text.Json.Serialization;
 
 namespace Renrelia.Hostpanel.Plugins.Contabo.Infrastructure.Dtos;
@@ -16,10 +15,6 @@ namespace Renrelia.Hostpanel.Plugins.Contabo.Infrastructure.Dtos;
 /// <param name="RamMb">RAM in megabytes.</param>
 /// <param name="DiskMb">Disk in megabytes.</param>
 /// <param name="CancelDate">ISO-8601 cancellation timestamp, or null if not cancelled.</param>
-[SuppressMessage(
-    "Design",
-    "CA1056:URI-like properties should not be strings",
-    Justification = "instanceId, displayName, productId and Region are Contabo opaque string identifiers.")]
 internal sealed record ContaboInstanceWire(
     [property: JsonPropertyName("instanceId")] long InstanceId,
     [property: JsonPropertyName("displayName")] string? DisplayName,

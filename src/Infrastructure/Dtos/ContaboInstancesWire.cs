@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.Text.Json.Serialization;
 
 namespace Renrelia.Hostpanel.Plugins.Contabo.Infrastructure.Dtos;
@@ -9,7 +8,6 @@ namespace Renrelia.Hostpanel.Plugins.Contabo.Infrastructure.Dtos;
 /// </summary>
 /// <param name="Pagination">Pagination metadata.</param>
 /// <param name="Data">List of instance wire objects.</param>
-[SuppressMessage("Design", "CA1056:URI-like properties should not be strings", Justification = "Length/GB/GHz and state/tag are Contabo wire names.")]
 internal sealed record ContaboInstancesWire(
     [property: JsonPropertyName("_pagination")] ContaboPaginationWire? Pagination,
     [property: JsonPropertyName("data")] IReadOnlyList<ContaboInstanceWire>? Data);

@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using System.Text.Json.Serialization;
 
 namespace Renrelia.Hostpanel.Plugins.Contabo.Infrastructure.Dtos;
@@ -8,7 +7,6 @@ namespace Renrelia.Hostpanel.Plugins.Contabo.Infrastructure.Dtos;
 /// </summary>
 /// <param name="V4">IPv4 binding.</param>
 /// <param name="V6">IPv6 binding.</param>
-[SuppressMessage("Design", "CA1056:URI-like properties should not be strings", Justification = "IPv4/IPv6 field names are Contabo-defined.")]
 internal sealed record ContaboIpConfigWire(
     [property: JsonPropertyName("v4")] ContaboIpWire? V4,
     [property: JsonPropertyName("v6")] ContaboIpWire? V6);

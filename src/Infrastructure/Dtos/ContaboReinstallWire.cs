@@ -1,11 +1,10 @@
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.Text.Json.Serialization;
 
 namespace Renrelia.Hostpanel.Plugins.Contabo.Infrastructure.Dtos;
 
 /// <summary>
-/// Wire shape for the PATCH /compute/instances/{id} reinstall request body.
+/// Wire shape for the PUT /compute/instances/{id} reinstall request body.
 /// </summary>
 /// <param name="ImageId">The Contabo image UUID to reinstall.</param>
 /// <param name="SshKeys">Optional list of SSH key IDs to inject.</param>
