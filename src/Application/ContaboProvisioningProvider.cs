@@ -22,14 +22,14 @@ namespace Renrelia.Hostpanel.Plugins.Contabo.Application;
 /// building a client (so no HTTP call fires). Behaviour lives in collaborators; the provider
 /// wires and routes.
 ///
-/// <para>The provider is stateless per call: the OAuth client-credentials token is cached on
-/// the shared transport-provided client, the MAC-anchor mark stays in the panel's per-
-/// deployment plugin store, and initial root credentials stay in the panel's vault — none
+/// <para>The provider is stateless per call: the OAuth password-grant token is cached in the
+/// token cache every per-call client shares, the suspension mark stays in the panel's per-
+/// deployment plugin store, and root passwords and SSH keys stay in Contabo secrets — none
 /// live on the instance.</para>
 ///
-/// <para><b>Time:</b> the injected <see cref="TimeProvider"/> drives every backoff, timeout,
-/// and window computation, so tests drive virtual time deterministically without an async
-/// sleeper seam.</para>
+/// <para><b>Time:</b> the injected <see cref="TimeProvider"/> drives every deadline, token expiry,
+/// state wait and catalog lifetime, so tests drive virtual time deterministically without a
+/// sleeper of their own.</para>
 /// </summary>
 public sealed class ContaboProvisioningProvider
     : ProvisioningProviderBase,
@@ -76,14 +76,14 @@ public sealed class ContaboProvisioningProvider
         : base(PluginId, configuration, logger)
     {
         _transport = transport;
-        // Kept so each per-call API client runs its backoff and timeouts on the same clock that
+        // Kept so each per-call API client runs its deadlines and token expiry on the same clock that
         // the collaborators use.
         _time = time;
         // One mark store backs power, lifecycle and reads, so a mark written by one group of
         // operations is visible to the others through the same plugin store.
         var marks = new ContaboMarkStore(store);
         // The state wait gets the same clock as the provider, so waits for a power state follow
-        // virtual time in tests alongside the API client's backoff.
+        // virtual time in tests alongside the API client's deadlines.
         _power = new ContaboPowerOperations(logger, marks, new ContaboStateWait(time));
         _lifecycle = new ContaboLifecycleOperations(logger, marks, new ContaboSecretStore(logger));
         // Reads get the clock directly, unlike the power operations, which receive it only through
@@ -138,7 +138,7 @@ public sealed class ContaboProvisioningProvider
     public Task<PanelActionResult> ChangePlanAsync(PanelChangePackageContext context, CancellationToken ct) =>
         OnAccountAsync(context.Server, DeniedAction(), api => _lifecycle.ChangePlanAsync(api, context, ct));
 
-    /// <summary>Root-password reset — the new password flows out over the vault seam.</summary>
+    /// <summary>Root-password reset — the new password is saved as a Contabo secret first.</summary>
     public Task<ValueResult<VirtualServerRootPassword, PanelRefusalReason>> ResetRootPasswordAsync(
         PanelChangePasswordContext context, CancellationToken ct) =>
         OnAccountAsync(context.Server, Denied<VirtualServerRootPassword>(),

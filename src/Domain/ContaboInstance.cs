@@ -14,8 +14,8 @@ namespace Renrelia.Hostpanel.Plugins.Contabo.Domain;
 /// </remarks>
 /// <param name="Id">Its identifier. Absent only on a value assembled before the platform has named the resource.</param>
 /// <param name="DisplayName">Its <c>name</c>.</param>
-/// <param name="Status">Its lifecycle state. Absent on a list element, whose contract leaves it out; where present it is one of
-/// seven, and a value the domain does not enumerate surfaces as a classification failure, never as a guess.</param>
+/// <param name="Status">Its lifecycle state. Absent where the reply leaves it out or holds a word the domain does not
+/// enumerate, never a guess.</param>
 /// <param name="ProductId">Its product.</param>
 /// <param name="Region">Its region.</param>
 /// <param name="Ipv4">Its IPv4. Absent until its network is ready.</param>

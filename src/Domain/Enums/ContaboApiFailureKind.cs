@@ -6,12 +6,13 @@ namespace Renrelia.Hostpanel.Plugins.Contabo.Domain.Enums;
 /// </summary>
 public enum ContaboApiFailureKind
 {
-    /// <summary>An answer the plugin cannot account for.</summary>
+    /// <summary>
+    /// An answer the plugin cannot account for. Numbering starts at 1, so
+    /// default(ContaboApiFailureKind) is no kind at all.
+    /// </summary>
     Unexpected = 1,
 
-    /// <summary>
-    /// Numbering starts at 1, so default(ContaboApiFailureKind) is no kind at all.
-    /// </summary>
+    /// <summary>The API asked for fewer calls (HTTP 429).</summary>
     RateLimited,
 
     /// <summary>Anything the API calls a server error.</summary>
